@@ -21,6 +21,7 @@ using MySql.Data.MySqlClient;
 using System.Security.Policy;
 using System.IO.IsolatedStorage;
 using System.ComponentModel.Design;
+using System.Configuration;
 
 namespace WinFormssever
 {
@@ -39,7 +40,7 @@ namespace WinFormssever
         /// it.
         /// </summary>
         private List<(string, int)> failedFilelist = new List<(string, int)>();
-        private string connStr = "server= db.example;port=3306;database=usersql;user=admin;password=YOUR_DB_PASSWORD";
+        private string connStr = ConfigurationManager.ConnectionStrings["usersql"].ConnectionString;
 
         public Form1()
         {
@@ -62,9 +63,9 @@ namespace WinFormssever
             }
             buttonClicked = !buttonClicked;
 
-            string[] directories = { @"C:\FtpFolder\zh_subtitle\transfiles", @"C:\FtpFolder\zh_translate\transfiles",
-                                         @"C:\FtpFolder\multilang_zh\transfiles",@"C:\FtpFolder\multilang_subtitle\transfiles",
-                                         @"C:\FtpFolder\multitranslate\transfiles", @"C:\FtpFolder\multilang_txt\transfiles" };
+            string[] directories = { ConfigurationManager.AppSettings["FtpFolder"] + @"\zh_subtitle\transfiles", ConfigurationManager.AppSettings["FtpFolder"] + @"\zh_translate\transfiles",
+                                         ConfigurationManager.AppSettings["FtpFolder"] + @"\multilang_zh\transfiles",ConfigurationManager.AppSettings["FtpFolder"] + @"\multilang_subtitle\transfiles",
+                                         ConfigurationManager.AppSettings["FtpFolder"] + @"\multitranslate\transfiles", ConfigurationManager.AppSettings["FtpFolder"] + @"\multilang_txt\transfiles" };
             string[] Filetypes = { "*.wav" };
 
             // LongRunning gives the scanner its own thread. OnCreated is async void and returns at
@@ -124,7 +125,7 @@ namespace WinFormssever
             // This date format must match the one Intialtodayfilelist uses when it builds the list
             // names.
             string presentday = presentDay.ToString("yyyy-MM-dd");
-            string fileListPath = @"C:\FtpFolder\filelist\autosrt";
+            string fileListPath = ConfigurationManager.AppSettings["FtpFolder"] + @"\filelist\autosrt";
             string presentfilename = "filelist_" + presentday + ".ini";
             string presentfilePath = Path.Combine(fileListPath, presentfilename);
             if (!Directory.Exists(fileListPath))
@@ -281,8 +282,8 @@ namespace WinFormssever
                         string filePath1 = Path.GetDirectoryName(fullPath);
                         textBox1.Text += fullPath;
                         textBox1.AppendText(Environment.NewLine);
-                        string severUrl = "http://203.0.113.10:8080";
-                        string charToRemove = @"C:\FtpFolder";
+                        string severUrl = ConfigurationManager.AppSettings["ServerUrl"];
+                        string charToRemove = ConfigurationManager.AppSettings["FtpFolder"];
                         string fillPath = filePath1.Replace(charToRemove.ToString(), "");
                         string speechUrl_1 = severUrl + fillPath + '/' + encodedFileName + ".wav";
                         string itemtoReplace = "\\";
@@ -683,7 +684,7 @@ namespace WinFormssever
                 // The saved JSON is both srtParse's input and the marker OnCreated checks, so it
                 // is written before parsing. A later parse failure does not make the file eligible
                 // again.
-                await System.IO.File.WriteAllTextAsync(queryfullPath, json);
+                await Task.Run(() => System.IO.File.WriteAllText(queryfullPath, json));
                 string query = File.ReadAllText(queryfullPath);
                 try
                 {
@@ -707,7 +708,7 @@ namespace WinFormssever
         {
             string clientName = inputFileFullPath.Split('\\')[4];
             textBox1.Text += inputFileFullPath + Environment.NewLine;
-            string folderName = inputFileFullPath.Split("\\")[2];
+            string folderName = inputFileFullPath.Split('\\')[2];
             textBox1.Text += "folderName:" + folderName + Environment.NewLine;
 
             string inwithoutex = Path.GetFileNameWithoutExtension(inputFileFullPath);
@@ -1016,7 +1017,7 @@ namespace WinFormssever
                             // balance step. A negative result means no user was found or the
                             // insert changed no rows.
                             double consumption = await Cost(inputFileFullPath, durationstr, connStr);
-                            string dblogPath = "C:\\FtpFolder\\dblog";
+                            string dblogPath = ConfigurationManager.AppSettings["FtpFolder"] + "\\dblog";
                             if (!Directory.Exists(dblogPath))
                             {
                                 Directory.CreateDirectory(dblogPath);
@@ -1528,7 +1529,7 @@ namespace WinFormssever
                             // For zh_translate the charge is made here, in the punctuated writer,
                             // and not in the plain one.
                             double consumption = await Cost(inputFileFullPath, durationstr, connStr);
-                            string dblogPath = "C:\\FtpFolder\\dblog";
+                            string dblogPath = ConfigurationManager.AppSettings["FtpFolder"] + "\\dblog";
                             if (!Directory.Exists(dblogPath))
                             {
                                 Directory.CreateDirectory(dblogPath);
@@ -1626,7 +1627,7 @@ namespace WinFormssever
         {
 
             var inputFileName = Path.GetFileNameWithoutExtension(inputFileFullPath);
-            string folderName = inputFileFullPath.Split("\\")[2];
+            string folderName = inputFileFullPath.Split('\\')[2];
             try
             {
 
@@ -2148,7 +2149,7 @@ namespace WinFormssever
                     // file, after the SRT loop. The StreamWriter is still open while the database
                     // calls run.
                     double consumption = await Cost(inputFileFullPath, durationstr, connStr);
-                    string dblogPath = "C:\\FtpFolder\\dblog";
+                    string dblogPath = ConfigurationManager.AppSettings["FtpFolder"] + "\\dblog";
                     if (!Directory.Exists(dblogPath))
                     {
                         Directory.CreateDirectory(dblogPath);
@@ -2754,7 +2755,7 @@ namespace WinFormssever
         private async void Txtwriter(string txtFullpath, string transtxtFuliPath, string Result, string inputFileFullPath, int durationTime, string clientName)
         {
             var inputFileName = Path.GetFileNameWithoutExtension(inputFileFullPath);
-            string folderName = inputFileFullPath.Split("\\")[2];
+            string folderName = inputFileFullPath.Split('\\')[2];
             // A line break is inserted after each sentence mark, ASCII or full-width. Example:
             // "hello. how are you? ok" becomes the lines "Hello.", "How are you?" and "ok". A
             // decimal point also breaks a line: "3.5" gives "3." and "5".
@@ -2803,7 +2804,7 @@ namespace WinFormssever
                 string dateString = today.ToString("yyyyMMdd");
 
                 double consumption = await Cost(inputFileFullPath, durationstr, connStr);
-                string dblogPath = "C:\\FtpFolder\\dblog";
+                string dblogPath = ConfigurationManager.AppSettings["FtpFolder"] + "\\dblog";
                 if (!Directory.Exists(dblogPath))
                 {
                     Directory.CreateDirectory(dblogPath);
