@@ -83,7 +83,7 @@ namespace WinFormssever
                         {
                             var file = xt.ToString();
                         }
-                        OnCreated(x);
+                        BeginInvoke(new Action(() => OnCreated(x)));
                     }
                     Thread.Sleep(60000);
                 }
@@ -119,7 +119,7 @@ namespace WinFormssever
             // zh_translate, multilang_zh, multilang_subtitle, multilang_txt, multitranslate
             // (indices 0, 1, 2, 3, 5, 4). Files are processed in the same order.
             string[] filelist = (files1.Concat(files9).Concat(files12).Concat(files13).Concat(files14).Concat(files15)).ToArray();
-            string[] filesNew = filelist.ToArray();
+            string[] filesNew = filelist.Select(f => f.Replace('/', '\\')).ToArray();
             //查找文件夹中昨天以创的文件
             DateTime presentDay = DateTime.Today;
             // This date format must match the one Intialtodayfilelist uses when it builds the list
@@ -187,7 +187,7 @@ namespace WinFormssever
             {
                 try
                 {
-                    var fileslist = Directory.GetFiles(fileListPath);
+                    var fileslist = Directory.GetFiles(fileListPath).Where(f => Path.GetFileName(f) != presentfilename).ToArray();
                     string[] datesplit = fileslist.ToArray();
                     if (datesplit.Length != 0)
                     {
@@ -279,7 +279,7 @@ namespace WinFormssever
                         // Only the file name is URL-encoded; folder names go into the URL as they
                         // are. HttpUtility.UrlEncode turns a space into '+'.
                         string encodedFileName = HttpUtility.UrlEncode(fileName);
-                        string filePath1 = Path.GetDirectoryName(fullPath);
+                        string filePath1 = Path.GetDirectoryName(fullPath).Replace('/', '\\');
                         textBox1.Text += fullPath;
                         textBox1.AppendText(Environment.NewLine);
                         string severUrl = ConfigurationManager.AppSettings["ServerUrl"];
@@ -727,7 +727,7 @@ namespace WinFormssever
             }
             // Builds <root>\<app> from the first three path segments. The srt, txt, srtwithpunc
             // and returnsrt folders hang off it, each with one subfolder per client.
-            string srtsubPath0 = inputFileFullPath.Split('\\')[0];
+            string srtsubPath0 = inputFileFullPath.Split('\\')[0] + "\\";
             string istranslate = inputFileFullPath.Split('\\')[2];
             string srtsubPath1 = Path.Combine(srtsubPath0, inputFileFullPath.Split('\\')[1]);
             string srtsubPath2 = Path.Combine(srtsubPath1, inputFileFullPath.Split('\\')[2]);
@@ -2953,8 +2953,8 @@ namespace WinFormssever
         /// </summary>
         private static void APIerrormessage(string msg, string inputFileFullPath)
         {
-            string api = Path.GetDirectoryName(inputFileFullPath);
-            string srtsubPath0 = api.Split('\\')[0];
+            string api = Path.GetDirectoryName(inputFileFullPath).Replace('/', '\\');
+            string srtsubPath0 = api.Split('\\')[0] + "\\";
             string srtsubPath1 = Path.Combine(srtsubPath0, api.Split('\\')[1]);
             string srtsubPath2 = Path.Combine(srtsubPath1, api.Split('\\')[2]);
             string returnsrtPath = Path.Combine(srtsubPath2, "returnsrt");
