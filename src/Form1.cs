@@ -35,6 +35,7 @@ namespace WinFormssever
         private Button button1;
         private TextBox textBox1;
         private bool buttonClicked = true;
+        private CancellationTokenSource watching = new CancellationTokenSource();
         /// <summary>
         /// Maps a path to the number of failed recognitions so far; autosrtResult reads and updates
         /// it.
@@ -56,10 +57,12 @@ namespace WinFormssever
             {
                 button1.Text = "Watching";
                 watch = true;
+                watching = new CancellationTokenSource();
             }
             else
             {
                 button1.Text = "Watcher";
+                watching.Cancel();
             }
             buttonClicked = !buttonClicked;
 
@@ -71,10 +74,12 @@ namespace WinFormssever
             // LongRunning gives the scanner its own thread. OnCreated is async void and returns at
             // its first await, so the 60 s sleep starts while files are still being handled and
             // scans may overlap. Paths already claimed in today's list are not returned again by
-            // the next scan.
+            // the next scan. The next click cancels this scanner's token: the scanner ends after
+            // its current sleep without scanning again.
+            CancellationToken stop = watching.Token;
             Task.Factory.StartNew(() =>
             {
-                while (watch)
+                while (watch && !stop.IsCancellationRequested)
                 {
                     string[] x = fileListWritter(directories, Filetypes);
                     if (x.Length != 0)
@@ -263,13 +268,14 @@ namespace WinFormssever
                             fileWrited = true;
                         }
                         // The 2 s wait runs after every attempt, including a successful one. 300
-                        // attempts allow about 10 minutes; a file still locked then, or a file of
-                        // 0 bytes, gets note #2002.
+                        // attempts allow about 10 minutes; a file still locked then, a file of
+                        // 0 bytes, or one deleted before its turn (it fails to open too), gets
+                        // note #2002.
                         await Task.Delay(2000);
 
                     } while (fileWrited && k < 300);
                     FileInfo fileInfo = new FileInfo(file);
-                    long fileSize = fileInfo.Length;
+                    long fileSize = fileInfo.Exists ? fileInfo.Length : 0;
                     if (k < 300 && fileSize != 0)
                     {
                         textBox1.Text += "发现新文件" + Environment.NewLine;
@@ -277,8 +283,8 @@ namespace WinFormssever
                         // 调用 Path.GetFileNameWithoutExtension 方法获取不带扩展名的文件名
                         string fileName = Path.GetFileNameWithoutExtension(fullPath);
                         // Only the file name is URL-encoded; folder names go into the URL as they
-                        // are. HttpUtility.UrlEncode turns a space into '+'.
-                        string encodedFileName = HttpUtility.UrlEncode(fileName);
+                        // are. Uri.EscapeDataString turns a space into %20.
+                        string encodedFileName = Uri.EscapeDataString(fileName);
                         string filePath1 = Path.GetDirectoryName(fullPath).Replace('/', '\\');
                         textBox1.Text += fullPath;
                         textBox1.AppendText(Environment.NewLine);
@@ -289,7 +295,7 @@ namespace WinFormssever
                         string itemtoReplace = "\\";
                         string usetoReplace = "/";
                         // Example: C:\FtpFolder\zh_subtitle\transfiles\client1\a b_zh.wav becomes
-                        // severUrl + /zh_subtitle/transfiles/client1/a+b_zh.wav. This URL is what
+                        // severUrl + /zh_subtitle/transfiles/client1/a%20b_zh.wav. This URL is what
                         // the recognition request sends as req.Url.
                         string speechUrl = speechUrl_1.Replace(itemtoReplace, usetoReplace);
                         textBox1.Text += speechUrl;
@@ -582,7 +588,7 @@ namespace WinFormssever
 
             string clientName = inputFileFullPath.Split('\\')[4];
             // Any status other than success or failed keeps the loop going. It ends only on those
-            // two or on an HttpRequestException.
+            // two or on an exception, which writes note #2006.
             do
             {
                 try
@@ -669,7 +675,7 @@ namespace WinFormssever
                         req = false;
                     }
                 }
-                catch (HttpRequestException ex)
+                catch (Exception ex)
                 {
                     textBox1.Text += "返回结果错误:" + ex.Message;
                     textBox1.AppendText(Environment.NewLine);
@@ -688,7 +694,7 @@ namespace WinFormssever
                 string query = File.ReadAllText(queryfullPath);
                 try
                 {
-                    srtParse(query, inputFileFullPath);
+                    await srtParse(query, inputFileFullPath);
                 }
                 catch (Exception ex)
                 {
@@ -704,7 +710,7 @@ namespace WinFormssever
         /// Subtitle apps get an .srt plus a punctuated .srt, and one writer per app also records
         /// the charge.
         /// </summary>
-        private async void srtParse(string query, string inputFileFullPath)
+        private async Task srtParse(string query, string inputFileFullPath)
         {
             string clientName = inputFileFullPath.Split('\\')[4];
             textBox1.Text += inputFileFullPath + Environment.NewLine;
@@ -1303,7 +1309,7 @@ namespace WinFormssever
                                     // than 3 characters and the other needs it shorter than 4.
                                     if (FinalSentence_2.Length > 3)
                                     {
-                                        if (begin_ms1 - end_ms < 1000)
+                                        if (begin_ms_1 - end_ms < 1000)
                                         {
                                             if (FinalSentence.Length < 4 && FinalSentence_1.Length < 4)
                                             {
@@ -1315,7 +1321,7 @@ namespace WinFormssever
                                     }
                                     if ((FinalSentence.Length < 4) && (FinalSentence_1.Length < 4) && (FinalSentence_2.Length < 4))
                                     {
-                                        if (begin_ms1 - end_ms < 1000)
+                                        if (begin_ms_1 - end_ms < 1000)
                                         {
 
                                             NewSentence = FinalSentence + FinalSentence_1;
@@ -1458,7 +1464,7 @@ namespace WinFormssever
                                     int end_ms_2 = int.Parse(end_time_2);
                                     if (FinalSentence_2.Length > 3)
                                     {
-                                        if (begin_ms1 - end_ms < 1000)
+                                        if (begin_ms_1 - end_ms < 1000)
                                         {
                                             if (FinalSentence.Length < 4 && FinalSentence_1.Length < 4)
                                             {
@@ -1473,7 +1479,7 @@ namespace WinFormssever
                                     }
                                     if ((FinalSentence.Length < 4) && (FinalSentence_1.Length < 4) && (FinalSentence_2.Length < 4))
                                     {
-                                        if (begin_ms1 - end_ms < 1000)
+                                        if (begin_ms_1 - end_ms < 1000)
                                         {
 
                                             NewSentence = FinalSentence + FinalSentence_1;
@@ -1498,7 +1504,7 @@ namespace WinFormssever
                                 if (!string.IsNullOrWhiteSpace(NewSentence))
                                 {
                                     kpunc++;
-                                    for (int j_2 = 0; j_2 < NewSentence.Length - 1; j_2++)
+                                    for (int j_2 = 0; j_2 < NewSentence.Length - 1; )
                                     {
                                         if (NewSentence[j_2] == ' ')
                                             NewSentence = NewSentence.Substring(j_2 + 1);
@@ -1774,7 +1780,7 @@ namespace WinFormssever
                             if (!string.IsNullOrWhiteSpace(NewSentence))
                             {
                                 k++;
-                                for (int j_2 = 0; j_2 < NewSentence.Length - 1; j_2++)
+                                for (int j_2 = 0; j_2 < NewSentence.Length - 1; )
                                 {
                                     if (NewSentence[j_2] == ' ')
                                         NewSentence = NewSentence.Substring(j_2 + 1);
@@ -1934,7 +1940,7 @@ namespace WinFormssever
                                     if (!string.IsNullOrWhiteSpace(NewSentence))
                                     {
                                         k++;
-                                        for (int j_2 = 0; j_2 < NewSentence.Length - 1; j_2++)
+                                        for (int j_2 = 0; j_2 < NewSentence.Length - 1; )
                                         {
                                             if (NewSentence[j_2] == ' ')
                                                 NewSentence = NewSentence.Substring(j_2 + 1);
@@ -2050,7 +2056,7 @@ namespace WinFormssever
                                     }
                                 }
                                 NewSentence = temSentence;
-                                string OffsetEndMs = endoffsets[charNum1 - 1];
+                                string OffsetEndMs = endoffsets[lastCharNum - 1];
                                 begin_ms = begin_ms1 + OffsetStartTime;
                                 int OffsetEndTime = int.Parse(OffsetEndMs);
                                 end_ms = begin_ms1 + OffsetEndTime;
@@ -2060,7 +2066,7 @@ namespace WinFormssever
                                 if (!string.IsNullOrWhiteSpace(NewSentence))
                                 {
                                     k++;
-                                    for (int j_2 = 0; j_2 < NewSentence.Length - 1; j_2++)
+                                    for (int j_2 = 0; j_2 < NewSentence.Length - 1; )
                                     {
                                         if (NewSentence[j_2] == ' ')
                                             NewSentence = NewSentence.Substring(j_2 + 1);
@@ -2094,7 +2100,7 @@ namespace WinFormssever
                                     }
                                 }
                                 NewSentence = temSentence1;
-                                OffsetStartMs = startoffsets[charNum1];
+                                OffsetStartMs = startoffsets[lastCharNum];
                                 string OffsetEndMs1 = endoffsets[Num1 - 1];
                                 OffsetStartTime = int.Parse(OffsetStartMs);
                                 int OffsetEndTime1 = int.Parse(OffsetEndMs1);
@@ -2106,7 +2112,7 @@ namespace WinFormssever
                                 if (!string.IsNullOrWhiteSpace(NewSentence))
                                 {
                                     k++;
-                                    for (int j_2 = 0; j_2 < NewSentence.Length - 1; j_2++)
+                                    for (int j_2 = 0; j_2 < NewSentence.Length - 1; )
                                     {
                                         if (NewSentence[j_2] == ' ')
                                             NewSentence = NewSentence.Substring(j_2 + 1);
@@ -2238,7 +2244,7 @@ namespace WinFormssever
                         if (!string.IsNullOrWhiteSpace(FinalSentence))
                         {
                             k++;
-                            for (int j_2 = 0; j_2 < FinalSentence.Length - 1; j_2++)
+                            for (int j_2 = 0; j_2 < FinalSentence.Length - 1; )
                             {
                                 if (FinalSentence[j_2] == ' ')
                                     FinalSentence = FinalSentence.Substring(j_2 + 1);
@@ -2406,7 +2412,7 @@ namespace WinFormssever
                             if (!string.IsNullOrWhiteSpace(NewSentence))
                             {
                                 k++;
-                                for (int j_2 = 0; j_2 < NewSentence.Length - 1; j_2++)
+                                for (int j_2 = 0; j_2 < NewSentence.Length - 1; )
                                 {
                                     if (NewSentence[j_2] == ' ')
                                         NewSentence = NewSentence.Substring(j_2 + 1);
@@ -2544,7 +2550,7 @@ namespace WinFormssever
                                     if (!string.IsNullOrWhiteSpace(NewSentence))
                                     {
                                         k++;
-                                        for (int j_2 = 0; j_2 < NewSentence.Length - 1; j_2++)
+                                        for (int j_2 = 0; j_2 < NewSentence.Length - 1; )
                                         {
                                             if (NewSentence[j_2] == ' ')
                                                 NewSentence = NewSentence.Substring(j_2 + 1);
@@ -2652,7 +2658,7 @@ namespace WinFormssever
                                     }
                                 }
                                 NewSentence = temSentence;
-                                string OffsetEndMs = endoffsets[charNum1 - 1];
+                                string OffsetEndMs = endoffsets[lastCharNum - 1];
                                 begin_ms = begin_ms1 + OffsetStartTime;
                                 int OffsetEndTime = int.Parse(OffsetEndMs);
                                 end_ms = begin_ms1 + OffsetEndTime;
@@ -2662,7 +2668,7 @@ namespace WinFormssever
                                 if (!string.IsNullOrWhiteSpace(NewSentence))
                                 {
                                     k++;
-                                    for (int j_2 = 0; j_2 < NewSentence.Length - 1; j_2++)
+                                    for (int j_2 = 0; j_2 < NewSentence.Length - 1; )
                                     {
                                         if (NewSentence[j_2] == ' ')
                                             NewSentence = NewSentence.Substring(j_2 + 1);
@@ -2696,7 +2702,7 @@ namespace WinFormssever
                                     }
                                 }
                                 NewSentence = temSentence1;
-                                OffsetStartMs = startoffsets[charNum1];
+                                OffsetStartMs = startoffsets[lastCharNum];
                                 string OffsetEndMs1 = endoffsets[Num1 - 1];
                                 OffsetStartTime = int.Parse(OffsetStartMs);
                                 int OffsetEndTime1 = int.Parse(OffsetEndMs1);
@@ -2708,7 +2714,7 @@ namespace WinFormssever
                                 if (!string.IsNullOrWhiteSpace(NewSentence))
                                 {
                                     k++;
-                                    for (int j_2 = 0; j_2 < NewSentence.Length - 1; j_2++)
+                                    for (int j_2 = 0; j_2 < NewSentence.Length - 1; )
                                     {
                                         if (NewSentence[j_2] == ' ')
                                             NewSentence = NewSentence.Substring(j_2 + 1);
@@ -2771,7 +2777,7 @@ namespace WinFormssever
                     for (int i = 0; i < lines.Length; i++)
                     {
                         string NewSentence = lines[i];
-                        for (int j_2 = 0; j_2 < NewSentence.Length - 1; j_2++)
+                        for (int j_2 = 0; j_2 < NewSentence.Length - 1; )
                         {
                             if (NewSentence[j_2] == ' ')
                                 NewSentence = NewSentence.Substring(j_2 + 1);

@@ -4,6 +4,8 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Tests.WatchedForm;
@@ -47,23 +49,49 @@ namespace Tests
             Assert.Equal("Watching", watched.ButtonAfter);
         }
 
+        /// <summary>Clicks the "watch" button on the window's thread and returns its new text.</summary>
+        private string Click()
+        {
+            return (string)watched.Form.Invoke(new Func<string>(() =>
+            {
+                var button = (Button)watched.Form.Controls["button1"];
+                button.PerformClick();
+                return button.Text;
+            }));
+        }
+
         [Fact]
         public void WatchClaimsEachNewUploadInTodaysListMadeFromYesterdays()
         {
-            string[] list = Lines("filelist", "autosrt", "filelist_" + watched.Day.ToString("yyyy-MM-dd") + ".ini");
+            string today = P("filelist", "autosrt", "filelist_" + watched.Day.ToString("yyyy-MM-dd") + ".ini");
+            string[] list = File.ReadAllLines(today);
             var claimed = new[] { "zh_subtitle\\transfiles\\client1\\a_zh", "zh_subtitle\\transfiles\\client1\\g_en", "zh_subtitle\\transfiles\\client1\\h_zh",
                 "zh_subtitle\\transfiles\\client1\\i_zh", "zh_subtitle\\transfiles\\client1\\done_zh", "zh_translate\\transfiles\\client1\\b_zh",
-                "multilang_zh\\transfiles\\client1\\c", "multilang_subtitle\\transfiles\\client1\\d", "multilang_txt\\transfiles\\client1\\e_multilang",
+                "multilang_zh\\transfiles\\client1\\c", "multilang_subtitle\\transfiles\\client1\\d", "multilang_txt\\transfiles\\client1\\talk e_multilang",
                 "multitranslate\\transfiles\\client1\\f_multilang" };
             Assert.Equal(Yesterday, list[0]);
             Assert.Equal(claimed.Select(path => P(path + ".wav")).OrderBy(path => path), list.Skip(1).OrderBy(path => path));
             Assert.False(File.Exists(P("zh_subtitle", "transfiles", "client1", "query", "old_zh.txt")));
+
+            // The second click stops the scan and the third starts it again.
+            string later = P("zh_subtitle", "transfiles", "client1", "later_en.wav");
+            Assert.Equal("Watcher", Click());
+            File.Copy(P("zh_subtitle", "transfiles", "client1", "g_en.wav"), later);
+            Thread.Sleep(65000);
+            Assert.DoesNotContain(later, File.ReadAllLines(today));
+            Assert.Equal("Watching", Click());
+            for (int s = 0; s < 20 && !File.ReadAllLines(today).Contains(later); s++)
+            {
+                Thread.Sleep(500);
+            }
+            Assert.Contains(later, File.ReadAllLines(today));
         }
 
         [Fact]
         public void RequestSendsThePublicUrlAndSkipsAnUploadWithASavedResult()
         {
             Assert.Contains(ConfigurationManager.AppSettings["ServerUrl"] + "/zh_subtitle/transfiles/client1/a_zh.wav", watched.Log);
+            Assert.Contains(ConfigurationManager.AppSettings["ServerUrl"] + "/multilang_txt/transfiles/client1/talk%20e_multilang.wav", watched.Log);
             Assert.Equal("done", File.ReadAllText(P("zh_subtitle", "transfiles", "client1", "query", "done_zh.txt")));
             Assert.False(File.Exists(P("zh_subtitle", "txt", "client1", "done_zh.txt")));
         }
@@ -103,8 +131,8 @@ namespace Tests
         public void MultilangSubtitleLaysOutJoinedSplitAndLongSentences()
         {
             string[] cues = Srt("00:00:00,000 --> 00:00:08,000", "so we walked to the river,and it was cold.",
-                "00:00:08,000 --> 00:00:16,000", "The water moved slowly under the old stone bridge near our town,",
-                "00:00:16,000 --> 00:00:24,000", "where people like to walk every morning again.",
+                "00:00:08,000 --> 00:00:17,600", "The water moved slowly under the old stone bridge near our town,",
+                "00:00:17,600 --> 00:00:24,000", "where people like to walk every morning again.",
                 "00:00:24,000 --> 00:00:37,600", "we stood there for a long while and watched the small birds fly over the water below.",
                 "00:00:37,600 --> 00:00:49,600", "Then we walked back along the quiet road past the farm and the old mill",
                 "00:00:49,600 --> 00:01:00,000", "until the sun went down behind the hills and it got dark outside.");
@@ -126,7 +154,7 @@ namespace Tests
         [Fact]
         public void MultilangTxtWritesOneSentenceALine()
         {
-            Assert.Equal(new[] { "Hello there.", "How are you?", "ok" }, Lines("multilang_txt", "txt", "client1", "e_multilang.txt"));
+            Assert.Equal(new[] { "Hello there.", "How are you?", "ok" }, Lines("multilang_txt", "txt", "client1", "talk e_multilang.txt"));
         }
 
         [Fact]
@@ -141,7 +169,7 @@ namespace Tests
         public void BillingChargesRoundedHoursAndCarriesAccountTotalsOn()
         {
             Assert.Equal(new[] { "a_zh|0.21|20|4.2|zh_subtitle", "b_zh|0.02|20|0.4|zh_translate", "c|0.02|20|0.4|multilang_zh",
-                "d|0.02|20|0.4|multilang_subtitle", "e_multilang|0.02|20|0.4|multilang_txt", "f_multilang|0.02|20|0.4|multitranslate" },
+                "d|0.02|20|0.4|multilang_subtitle", "talk e_multilang|0.02|20|0.4|multilang_txt", "f_multilang|0.02|20|0.4|multitranslate" },
                 Query(Charges, "client1"));
             Assert.Equal(new[] { "0|3.5|100", "0|7.7|95.8", "0|8.1|95.4", "0|8.5|95", "0|8.9|94.6", "0|9.3|94.2", "0|9.7|93.8" },
                 Query("SELECT saveToday, consumptionToday, balanceToday FROM user_account JOIN user_info ON user_id = user_info_user_id "

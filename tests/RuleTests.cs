@@ -49,6 +49,13 @@ namespace Tests
         }
 
         [Fact]
+        public void AStatusQueryTheServiceCannotAnswerEndsInNote2006()
+        {
+            Call("autosrtResult", 999999UL, Path.GetTempFileName(), P("zh_subtitle", "transfiles", "rules", "unknown.wav"));
+            Assert.StartsWith("#2006：", File.ReadAllText(P("zh_subtitle", "returnsrt", "rules", "unknown_error.txt")));
+        }
+
+        [Fact]
         public void DailyListIsMadeFromTheLatestEarlierListWhenYesterdaysIsMissing()
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());

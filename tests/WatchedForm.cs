@@ -56,7 +56,7 @@ namespace Tests
                 + "the water moved slowly under the old stone bridge near our town, where people like to walk every morning again.\n"
                 + "we stood there for a long while and watched the small birds fly over the water below. then we walked back along"
                 + " the quiet road past the farm and the old mill until the sun went down behind the hills and it got dark outside.");
-            Upload("multilang_txt", "e_multilang", 60000, English);
+            Upload("multilang_txt", "talk e_multilang", 60000, English);
             Upload("multitranslate", "f_multilang", 60000, English);
             Upload("zh_subtitle", "g_en", 60000, Chinese);
             Upload("zh_subtitle", "h_zh", -1, Chinese);
