@@ -1,26 +1,18 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Linq;
 using Newtonsoft.Json;
 using System.Text.RegularExpressions;
-using System.Web;
 using System.IO;
 using TencentCloud.Asr.V20190614;
 using TencentCloud.Asr.V20190614.Models;
 using TencentCloud.Common;
 using TencentCloud.Common.Profile;
 using Newtonsoft.Json.Linq;
-using System.Diagnostics;
-using System.Linq.Expressions;
 using MySql.Data.MySqlClient;
-using System.Security.Policy;
-using System.IO.IsolatedStorage;
-using System.ComponentModel.Design;
 using System.Configuration;
 
 namespace WinFormssever
@@ -50,8 +42,6 @@ namespace WinFormssever
         }
         private void button1_Click(object sender, EventArgs e)
         {
-            Stopwatch stopwatch = new Stopwatch();
-            stopwatch.Start();
             bool watch = false;
             if (buttonClicked)
             {
@@ -84,10 +74,6 @@ namespace WinFormssever
                     string[] x = fileListWritter(directories, Filetypes);
                     if (x.Length != 0)
                     {
-                        foreach (var xt in x)
-                        {
-                            var file = xt.ToString();
-                        }
                         BeginInvoke(new Action(() => OnCreated(x)));
                     }
                     Thread.Sleep(60000);
@@ -153,11 +139,10 @@ namespace WinFormssever
             {
                 foreach (string s in filelistExcept)
                 {
-                    var item = s.ToString();
                     // Writing the path before it is processed is what claims it. A listed path is
                     // not returned again while it is in the list, even if its job fails later;
                     // retries of failed tasks go through OnCreated directly.
-                    File.AppendAllText(presentfilePath, item + Environment.NewLine);
+                    File.AppendAllText(presentfilePath, s + Environment.NewLine);
 
                 }
                 return filelistExcept.ToArray();
@@ -193,10 +178,9 @@ namespace WinFormssever
                 try
                 {
                     var fileslist = Directory.GetFiles(fileListPath).Where(f => Path.GetFileName(f) != presentfilename).ToArray();
-                    string[] datesplit = fileslist.ToArray();
-                    if (datesplit.Length != 0)
+                    if (fileslist.Length != 0)
                     {
-                        string child = Path.GetFileNameWithoutExtension(datesplit[0]);
+                        string child = Path.GetFileNameWithoutExtension(fileslist[0]);
                         // List names must be filelist_<date>.ini with the date after the first
                         // '_'. A file in this folder whose name breaks that pattern throws, and
                         // the empty catch leaves today's list as it is at that point.
@@ -290,7 +274,7 @@ namespace WinFormssever
                         textBox1.AppendText(Environment.NewLine);
                         string severUrl = ConfigurationManager.AppSettings["ServerUrl"];
                         string charToRemove = ConfigurationManager.AppSettings["FtpFolder"];
-                        string fillPath = filePath1.Replace(charToRemove.ToString(), "");
+                        string fillPath = filePath1.Replace(charToRemove, "");
                         string speechUrl_1 = severUrl + fillPath + '/' + encodedFileName + ".wav";
                         string itemtoReplace = "\\";
                         string usetoReplace = "/";
@@ -626,20 +610,18 @@ namespace WinFormssever
 
                             foreach (var item in failedFilelist)
                             {
-                                if (newPath == item.Item1.ToString())
+                                if (newPath == item.Item1)
                                 {
                                     isexist = true;
-                                    string newData = item.Item1.ToString();
-                                    string senttimestring = item.Item2.ToString();
-                                    int newSentTimes = int.Parse(senttimestring) + 1;
+                                    string newData = item.Item1;
+                                    int newSentTimes = item.Item2 + 1;
 
                                     // The matching entry is overwritten, and on the last try
                                     // removed, while failedFilelist is still being enumerated.
                                     // Both change the List<T> version, so the break at the end of
                                     // this block is what keeps the enumerator's next MoveNext from
                                     // throwing InvalidOperationException.
-                                    int firstMatchIndex = failedFilelist.FindIndex(x => x.Item1.Contains(newData));
-                                    int rowIndex = firstMatchIndex;
+                                    int rowIndex = failedFilelist.FindIndex(x => x.Item1.Contains(newData));
                                     failedFilelist[rowIndex] = (newData, newSentTimes);
                                     // Failure count per path: the first failure adds (path, 1) and
                                     // resubmits, the second raises it to 2 and resubmits, and the
@@ -2196,7 +2178,7 @@ namespace WinFormssever
         }
         private void Srtwriter2(string srtpath, string ResultDetail, string inputFileFullPath)
         {
-            textBox1.Text += srtpath.ToString();
+            textBox1.Text += srtpath;
             textBox1.AppendText(Environment.NewLine);
             try
             {
@@ -3047,7 +3029,6 @@ namespace WinFormssever
                         cmd.Parameters.AddWithValue("@value5", consumption);
                         // cost_time is local time, matching the local-date names of the log files.
                         DateTime currentTime = DateTime.Now;
-                        string dataTime = currentTime.ToString();
                         cmd.Parameters.AddWithValue("@value6", currentTime);
                         cmd.Parameters.AddWithValue("@value7", appName);
 
@@ -3168,7 +3149,6 @@ namespace WinFormssever
                             cmd.Parameters.AddWithValue("@value3", consumptionTodaystring);
                             cmd.Parameters.AddWithValue("@value4", balanceTodaystring);
                             DateTime currentTime = DateTime.Now;
-                            string dataTime = currentTime.ToString();
                             cmd.Parameters.AddWithValue("@value5", currentTime);
 
 
