@@ -71,10 +71,10 @@ namespace WinFormssever
             {
                 while (watch && !stop.IsCancellationRequested)
                 {
-                    string[] x = fileListWritter(directories, Filetypes);
-                    if (x.Length != 0)
+                    string[] newFiles = fileListWriter(directories, Filetypes);
+                    if (newFiles.Length != 0)
                     {
-                        BeginInvoke(new Action(() => OnCreated(x)));
+                        BeginInvoke(new Action(() => OnCreated(newFiles)));
                     }
                     Thread.Sleep(60000);
                 }
@@ -84,36 +84,29 @@ namespace WinFormssever
 
         /// <summary>
         /// Returns the .wav paths under the six roots that are not yet in today's list, and adds
-        /// them to that list before returning. Needs six entries in rootDirectorys, and every root
+        /// them to that list before returning. Needs six entries in rootDirectories, and every root
         /// must exist; otherwise EnumerateFiles throws.
         /// </summary>
-        private static string[] fileListWritter(string[] rootDirectorys, string[] Filetypes)
+        private static string[] fileListWriter(string[] rootDirectories, string[] Filetypes)
         {
 
 
             // 列出目录中的所有文件
-            var files = Directory.EnumerateFiles(rootDirectorys[0], Filetypes[0], SearchOption.AllDirectories);
-
-            var files2 = Directory.EnumerateFiles(rootDirectorys[1], Filetypes[0], SearchOption.AllDirectories);
-            var files3 = Directory.EnumerateFiles(rootDirectorys[2], Filetypes[0], SearchOption.AllDirectories);
-            var files4 = Directory.EnumerateFiles(rootDirectorys[3], Filetypes[0], SearchOption.AllDirectories);
-            var files6 = Directory.EnumerateFiles(rootDirectorys[5], Filetypes[0], SearchOption.AllDirectories);
-            var files5 = Directory.EnumerateFiles(rootDirectorys[4], Filetypes[0], SearchOption.AllDirectories);
-            string[] files1 = files.ToArray();
-            string[] files9 = files2.ToArray();
-            string[] files12 = files3.ToArray();
-            string[] files13 = files4.ToArray();
-            string[] files14 = files6.ToArray();
-            string[] files15 = files5.ToArray();
+            string[] zhSubtitleFiles = Directory.EnumerateFiles(rootDirectories[0], Filetypes[0], SearchOption.AllDirectories).ToArray();
+            string[] zhTranslateFiles = Directory.EnumerateFiles(rootDirectories[1], Filetypes[0], SearchOption.AllDirectories).ToArray();
+            string[] multilangZhFiles = Directory.EnumerateFiles(rootDirectories[2], Filetypes[0], SearchOption.AllDirectories).ToArray();
+            string[] multilangSubtitleFiles = Directory.EnumerateFiles(rootDirectories[3], Filetypes[0], SearchOption.AllDirectories).ToArray();
+            string[] multilangTxtFiles = Directory.EnumerateFiles(rootDirectories[5], Filetypes[0], SearchOption.AllDirectories).ToArray();
+            string[] multitranslateFiles = Directory.EnumerateFiles(rootDirectories[4], Filetypes[0], SearchOption.AllDirectories).ToArray();
 
             // With the array from button1_Click, results come in this order: zh_subtitle,
             // zh_translate, multilang_zh, multilang_subtitle, multilang_txt, multitranslate
             // (indices 0, 1, 2, 3, 5, 4). Files are processed in the same order.
-            string[] filelist = (files1.Concat(files9).Concat(files12).Concat(files13).Concat(files14).Concat(files15)).ToArray();
+            string[] filelist = zhSubtitleFiles.Concat(zhTranslateFiles).Concat(multilangZhFiles).Concat(multilangSubtitleFiles).Concat(multilangTxtFiles).Concat(multitranslateFiles).ToArray();
             string[] filesNew = filelist.Select(f => f.Replace('/', '\\')).ToArray();
             //查找文件夹中昨天以创的文件
             DateTime presentDay = DateTime.Today;
-            // This date format must match the one Intialtodayfilelist uses when it builds the list
+            // This date format must match the one Initialtodayfilelist uses when it builds the list
             // names.
             string presentday = presentDay.ToString("yyyy-MM-dd");
             string fileListPath = ConfigurationManager.AppSettings["FtpFolder"] + @"\filelist\autosrt";
@@ -127,7 +120,7 @@ namespace WinFormssever
             // files seen before midnight are not picked up again.
             if (!File.Exists(presentfilePath))
             {
-                Intialtodayfilelist(fileListPath);
+                Initialtodayfilelist(fileListPath);
             }
             // Except uses ordinal string equality, so the same file reported with different letter
             // case counts as new. Except also drops duplicate paths.
@@ -155,7 +148,7 @@ namespace WinFormssever
         /// Creates today's list and copies in yesterday's. If there is no list for yesterday, it
         /// copies the list with the latest date in the folder instead.
         /// </summary>
-        private static void Intialtodayfilelist(string fileListPath)
+        private static void Initialtodayfilelist(string fileListPath)
         {
             DateTime presentDay = DateTime.Today;
             DateTime lastDay = presentDay.AddDays(-1);
@@ -203,8 +196,8 @@ namespace WinFormssever
 
                         }
                         string lastdate = fileheadtime.ToString("yyyy-MM-dd");
-                        string lastfilenmeforexception = "filelist_" + lastdate + ".ini";
-                        string lastfilePathforexception = Path.Combine(fileListPath, lastfilenmeforexception);
+                        string lastfilenameforexception = "filelist_" + lastdate + ".ini";
+                        string lastfilePathforexception = Path.Combine(fileListPath, lastfilenameforexception);
                         string lastfileListexception = File.ReadAllText(lastfilePathforexception);
                         File.AppendAllText(presentfilePath, lastfileListexception);
                     }
@@ -220,21 +213,21 @@ namespace WinFormssever
         /// skips files that already have a result, chooses an engine model and starts a recognition
         /// task.
         /// </summary>
-        private async void OnCreated(string[] flielist)
+        private async void OnCreated(string[] fileList)
         {
-            foreach (string file in flielist)
+            foreach (string file in fileList)
             {
                 if (file != "")
                 {
                     string inputFileFullPath = file;
-                    string iszh = file.Split('\\')[2];
+                    string folderName = file.Split('\\')[2];
                     string clientName = inputFileFullPath.Split('\\')[4];
                     UInt64 TaskId = 0;
-                    bool fileWrited = false;
+                    bool fileLocked = false;
                     int k = 0;
                     do
                     {
-                        fileWrited = false;
+                        fileLocked = false;
                         k++;
 
                         // An exclusive open fails while the uploader still holds the file, which
@@ -249,7 +242,7 @@ namespace WinFormssever
                         catch (IOException)
                         {
                             // 文件被占用
-                            fileWrited = true;
+                            fileLocked = true;
                         }
                         // The 2 s wait runs after every attempt, including a successful one. 300
                         // attempts allow about 10 minutes; a file still locked then, a file of
@@ -257,7 +250,7 @@ namespace WinFormssever
                         // note #2002.
                         await Task.Delay(2000);
 
-                    } while (fileWrited && k < 300);
+                    } while (fileLocked && k < 300);
                     FileInfo fileInfo = new FileInfo(file);
                     long fileSize = fileInfo.Exists ? fileInfo.Length : 0;
                     if (k < 300 && fileSize != 0)
@@ -269,17 +262,17 @@ namespace WinFormssever
                         // Only the file name is URL-encoded; folder names go into the URL as they
                         // are. Uri.EscapeDataString turns a space into %20.
                         string encodedFileName = Uri.EscapeDataString(fileName);
-                        string filePath1 = Path.GetDirectoryName(fullPath).Replace('/', '\\');
+                        string folderPath = Path.GetDirectoryName(fullPath).Replace('/', '\\');
                         textBox1.Text += fullPath;
                         textBox1.AppendText(Environment.NewLine);
-                        string severUrl = ConfigurationManager.AppSettings["ServerUrl"];
-                        string charToRemove = ConfigurationManager.AppSettings["FtpFolder"];
-                        string fillPath = filePath1.Replace(charToRemove, "");
-                        string speechUrl_1 = severUrl + fillPath + '/' + encodedFileName + ".wav";
+                        string serverUrl = ConfigurationManager.AppSettings["ServerUrl"];
+                        string ftpFolder = ConfigurationManager.AppSettings["FtpFolder"];
+                        string relativePath = folderPath.Replace(ftpFolder, "");
+                        string speechUrl_1 = serverUrl + relativePath + '/' + encodedFileName + ".wav";
                         string itemtoReplace = "\\";
                         string usetoReplace = "/";
                         // Example: C:\FtpFolder\zh_subtitle\transfiles\client1\a b_zh.wav becomes
-                        // severUrl + /zh_subtitle/transfiles/client1/a%20b_zh.wav. This URL is what
+                        // serverUrl + /zh_subtitle/transfiles/client1/a%20b_zh.wav. This URL is what
                         // the recognition request sends as req.Url.
                         string speechUrl = speechUrl_1.Replace(itemtoReplace, usetoReplace);
                         textBox1.Text += speechUrl;
@@ -298,7 +291,7 @@ namespace WinFormssever
                         // upload is skipped without any note on every later pass.
                         if (!File.Exists(queryfullPath))
                         {
-                            if (iszh == "multilang_txt" || iszh == "zh_subtitle" || iszh == "zh_translate" || iszh == "multitranslate")
+                            if (folderName == "multilang_txt" || folderName == "zh_subtitle" || folderName == "zh_translate" || folderName == "multitranslate")
                             {
                                 // For these apps the engine comes from the text after the last '_'
                                 // in the file name: zh gives 16k_zh_large, zhy gives 16k_zh_en,
@@ -329,7 +322,7 @@ namespace WinFormssever
                             {
                                 // multilang_zh and multilang_subtitle always use 16k_multi_lang,
                                 // and the file-name suffix is ignored.
-                                TaskId = autosrtRequest(speechUrl, iszh, inputFileFullPath);
+                                TaskId = autosrtRequest(speechUrl, folderName, inputFileFullPath);
                             }
 
                             // A TaskId of 0 means no task: an unknown suffix, an app folder
@@ -419,7 +412,7 @@ namespace WinFormssever
         }
 
 
-        private UInt64 autosrtRequest_multilang(string speechUrl, string iszh, string inputFileFullPath)
+        private UInt64 autosrtRequest_multilang(string speechUrl, string folderName, string inputFileFullPath)
         {
             string clientName = inputFileFullPath.Split('\\')[4];
             UInt64 TaskId = 0;
@@ -462,7 +455,7 @@ namespace WinFormssever
             }
         }
 
-        private UInt64 autosrtRequest_zhy(string speechUrl, string iszh, string inputFileFullPath)
+        private UInt64 autosrtRequest_zhy(string speechUrl, string folderName, string inputFileFullPath)
         {
             string clientName = inputFileFullPath.Split('\\')[4];
             UInt64 TaskId = 0;
@@ -508,11 +501,11 @@ namespace WinFormssever
         /// Only multilang_zh and multilang_subtitle get a task here. Any other app returns 0
         /// without a note of its own, and the caller writes #2001.
         /// </summary>
-        private UInt64 autosrtRequest(string speechUrl, string iszh, string inputFileFullPath)
+        private UInt64 autosrtRequest(string speechUrl, string folderName, string inputFileFullPath)
         {
             string clientName = inputFileFullPath.Split('\\')[4];
             UInt64 TaskId = 0;
-            if (((iszh == "multilang_zh" || iszh == "multilang_subtitle")))
+            if (((folderName == "multilang_zh" || folderName == "multilang_subtitle")))
             {
                 try
                 {
@@ -599,7 +592,7 @@ namespace WinFormssever
                     }
                     else if (StatusStr == "failed")
                     {
-                        string[] flielist = { inputFileFullPath };
+                        string[] fileList = { inputFileFullPath };
                         bool isexist = false;
                         textBox1.Text += StatusStr;
                         textBox1.AppendText(Environment.NewLine);
@@ -635,7 +628,7 @@ namespace WinFormssever
                                         // after. The query file is written only on success, so the
                                         // resubmitted run gets past the existing-result check in
                                         // OnCreated.
-                                        OnCreated(flielist);
+                                        OnCreated(fileList);
                                     }
                                     else
                                     {
@@ -652,7 +645,7 @@ namespace WinFormssever
                             // A path with no entry yet starts its count at 1 and is resubmitted
                             // once straight away.
                             failedFilelist.Add((inputFileFullPath, 1));
-                            OnCreated(flielist);
+                            OnCreated(fileList);
                         }
                         req = false;
                     }
@@ -716,7 +709,6 @@ namespace WinFormssever
             // Builds <root>\<app> from the first three path segments. The srt, txt, srtwithpunc
             // and returnsrt folders hang off it, each with one subfolder per client.
             string srtsubPath0 = inputFileFullPath.Split('\\')[0] + "\\";
-            string istranslate = inputFileFullPath.Split('\\')[2];
             string srtsubPath1 = Path.Combine(srtsubPath0, inputFileFullPath.Split('\\')[1]);
             string srtsubPath2 = Path.Combine(srtsubPath1, inputFileFullPath.Split('\\')[2]);
             string srtwithpuncPath = Path.Combine(srtsubPath2, "srtwithpunc");
@@ -746,13 +738,13 @@ namespace WinFormssever
             var srtwithpuncFullpath2 = srtwithpuncFolder2 + "\\" + (Path.GetFileNameWithoutExtension(inputFileFullPath) + ".srt");
             string returnsrtFullPath = returnsrtFolder + "\\" + (Path.GetFileNameWithoutExtension(inputFileFullPath) + "_punc.srt");
             var txtFullpath = txtFolder + "\\" + Path.GetFileNameWithoutExtension(inputFileFullPath) + ".txt";
-            string transtxtFuliPath = "";
+            string transtxtFullPath = "";
             int durationTime = 0;
             if (istxt)
             {
                 string txtFilenamewithoutextension = inwithoutex;
 
-                if (istranslate == "multitranslate")
+                if (folderName == "multitranslate")
                 {
                     string transtxtFolder = Path.GetDirectoryName(inputFileFullPath).Replace("transfiles", "transtxt");
                     textBox1.Text += "transtxtFolder:" + transtxtFolder + Environment.NewLine;
@@ -760,7 +752,7 @@ namespace WinFormssever
                     {
                         Directory.CreateDirectory(transtxtFolder);
                     }
-                    transtxtFuliPath = transtxtFolder + "\\" + inwithoutex + ".txt";
+                    transtxtFullPath = transtxtFolder + "\\" + inwithoutex + ".txt";
                 }
                 try
                 {
@@ -781,7 +773,7 @@ namespace WinFormssever
                     string end_time = j["EndMs"].ToString();
                     int end_ms = int.Parse(end_time);
                     durationTime = end_ms;
-                    Txtwriter(txtFullpath, transtxtFuliPath, Result, inputFileFullPath, durationTime, clientName);
+                    Txtwriter(txtFullpath, transtxtFullPath, Result, inputFileFullPath, durationTime, clientName);
                 }
                 catch (Exception ex)
                 {
@@ -800,7 +792,7 @@ namespace WinFormssever
                 File.WriteAllText(txtFullpath, Result);
                 string ResultDetail = jsonData["ResultDetail"].ToString();
                 JArray jArrayResultDetail = (JArray)JsonConvert.DeserializeObject(ResultDetail);
-                if (istranslate == "zh_subtitle")
+                if (folderName == "zh_subtitle")
                 {
                     if (!Directory.Exists(srtwithpuncFolder1))
                     {
@@ -958,9 +950,9 @@ namespace WinFormssever
                                 // trimmed. Example: 你好，世界。 becomes 你好  世界. A sentence made only of
                                 // punctuation ends up blank and is skipped.
                                 var pattern = @"[\p{P}]";
-                                var isNotAtEnd = Regex.IsMatch(NewSentence, pattern);
+                                var hasPunctuation = Regex.IsMatch(NewSentence, pattern);
 
-                                if (isNotAtEnd)
+                                if (hasPunctuation)
                                 {
                                     replaced_res = Regex.Replace(NewSentence, pattern, "  ");
                                 }
@@ -1193,7 +1185,7 @@ namespace WinFormssever
 
 
                 }
-                else if (istranslate == "zh_translate")
+                else if (folderName == "zh_translate")
                 {
                     srtFullpath = srtFolder + "\\" + Path.GetFileNameWithoutExtension(inputFileFullPath) + ".srt";
                     //写入每句分行srt文件
@@ -1331,9 +1323,9 @@ namespace WinFormssever
                                 // (你好，世界。 becomes 你好世界). If it has none, Replace finds nothing and
                                 // the text stays as it is.
                                 var pattern = @"[\p{P}]";
-                                var isNotAtEnd = !Regex.IsMatch(NewSentence, pattern);
+                                var hasNoPunctuation = !Regex.IsMatch(NewSentence, pattern);
 
-                                if (isNotAtEnd)
+                                if (hasNoPunctuation)
                                 {
                                     replaced_res = Regex.Replace(NewSentence, pattern, "  ");
                                 }
@@ -1555,7 +1547,7 @@ namespace WinFormssever
                         APIerrormessage(msg, inputFileFullPath);
                     }
                 }
-                else if (istranslate == "multilang_subtitle")
+                else if (folderName == "multilang_subtitle")
                 {
                     if (!Directory.Exists(srtFolder))
                     {
@@ -1581,7 +1573,7 @@ namespace WinFormssever
                     }
 
                 }
-                else if (istranslate == "multilang_zh")
+                else if (folderName == "multilang_zh")
                 {
                     if (!Directory.Exists(srtFolder))
                     {
@@ -2740,7 +2732,7 @@ namespace WinFormssever
         /// Writes Result as one sentence per line, charges the job on durationTime, and for
         /// multitranslate copies the text to transtxt.
         /// </summary>
-        private async void Txtwriter(string txtFullpath, string transtxtFuliPath, string Result, string inputFileFullPath, int durationTime, string clientName)
+        private async void Txtwriter(string txtFullpath, string transtxtFullPath, string Result, string inputFileFullPath, int durationTime, string clientName)
         {
             var inputFileName = Path.GetFileNameWithoutExtension(inputFileFullPath);
             string folderName = inputFileFullPath.Split('\\')[2];
@@ -2829,15 +2821,15 @@ namespace WinFormssever
             }
             // multitranslate only: after a 1 s pause the finished txt is read back and copied to
             // transtxt, so the copy has the same line breaks and capitals.
-            if (transtxtFuliPath != "")
+            if (transtxtFullPath != "")
             {
                 try
                 {
-                    textBox1.Text += transtxtFuliPath;
+                    textBox1.Text += transtxtFullPath;
                     textBox1.Text += Environment.NewLine;
                     System.Threading.Thread.Sleep(1000);
                     string[] txtlines = File.ReadAllLines(txtFullpath);
-                    File.WriteAllLines(transtxtFuliPath, txtlines);
+                    File.WriteAllLines(transtxtFullPath, txtlines);
                 }
                 catch (Exception ex)
                 {
@@ -2941,23 +2933,23 @@ namespace WinFormssever
         /// </summary>
         private static void APIerrormessage(string msg, string inputFileFullPath)
         {
-            string api = Path.GetDirectoryName(inputFileFullPath).Replace('/', '\\');
-            string srtsubPath0 = api.Split('\\')[0] + "\\";
-            string srtsubPath1 = Path.Combine(srtsubPath0, api.Split('\\')[1]);
-            string srtsubPath2 = Path.Combine(srtsubPath1, api.Split('\\')[2]);
+            string inputFolder = Path.GetDirectoryName(inputFileFullPath).Replace('/', '\\');
+            string srtsubPath0 = inputFolder.Split('\\')[0] + "\\";
+            string srtsubPath1 = Path.Combine(srtsubPath0, inputFolder.Split('\\')[1]);
+            string srtsubPath2 = Path.Combine(srtsubPath1, inputFolder.Split('\\')[2]);
             string returnsrtPath = Path.Combine(srtsubPath2, "returnsrt");
             if (!Directory.Exists(returnsrtPath))
             {
                 Directory.CreateDirectory(returnsrtPath);
             }
-            string returnsrtFolder = Path.Combine(returnsrtPath, api.Split('\\')[4]);
+            string returnsrtFolder = Path.Combine(returnsrtPath, inputFolder.Split('\\')[4]);
             if (!Directory.Exists(returnsrtFolder))
             {
                 Directory.CreateDirectory(returnsrtFolder);
             }
             string inputFileName = Path.GetFileNameWithoutExtension(inputFileFullPath);
-            string apierrornameradix = inputFileName + "_error.txt";
-            string errorFullpath = Path.Combine(returnsrtFolder, apierrornameradix);
+            string errorFileName = inputFileName + "_error.txt";
+            string errorFullpath = Path.Combine(returnsrtFolder, errorFileName);
             File.AppendAllText(errorFullpath, msg + Environment.NewLine);
 
         }

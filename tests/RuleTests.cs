@@ -63,7 +63,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(folder, "filelist_2020-01-05.ini"), "january\n");
             File.WriteAllText(Path.Combine(folder, "filelist_2020-03-01.ini"), "march\n");
             File.WriteAllText(Path.Combine(folder, "filelist_2019-12-31.ini"), "december\n");
-            Call("Intialtodayfilelist", folder);
+            Call("Initialtodayfilelist", folder);
             Assert.Equal("march\n", File.ReadAllText(Path.Combine(folder, "filelist_" + DateTime.Today.ToString("yyyy-MM-dd") + ".ini")));
         }
 
