@@ -303,19 +303,19 @@ namespace WinFormssever
                                 if (reqname1 == "zh")
                                 {
                                     string EngineModelType = "16k_zh_large";
-                                    TaskId = autosrtRequest1(speechUrl, inputFileFullPath, EngineModelType);
+                                    TaskId = autosrtRequestWithModel(speechUrl, inputFileFullPath, EngineModelType);
                                 }
 
                                 else if (reqname1 == "zhy")
                                 {
                                     string EngineModelType = "16k_zh_en";
-                                    TaskId = autosrtRequest1(speechUrl, inputFileFullPath, EngineModelType);
+                                    TaskId = autosrtRequestWithModel(speechUrl, inputFileFullPath, EngineModelType);
                                 }
 
                                 else if (reqname1 == "multilang")
                                 {
                                     string EngineModelType = "16k_multi_lang";
-                                    TaskId = autosrtRequest1(speechUrl, inputFileFullPath, EngineModelType); //16k_multi_lang,16k_zh_large,16k_zh_en
+                                    TaskId = autosrtRequestWithModel(speechUrl, inputFileFullPath, EngineModelType); //16k_multi_lang,16k_zh_large,16k_zh_en
                                 }
                             }
                             else
@@ -364,7 +364,7 @@ namespace WinFormssever
         /// returns its TaskId, or 0 after writing note #2004. Unlike autosrtRequest, it sets
         /// ConvertNumMode to 0.
         /// </summary>
-        private UInt64 autosrtRequest1(string speechUrl, string inputFileFullPath, string EngineModelType)
+        private UInt64 autosrtRequestWithModel(string speechUrl, string inputFileFullPath, string EngineModelType)
         {
             string clientName = inputFileFullPath.Split('\\')[4];
             UInt64 TaskId = 0;
@@ -1559,12 +1559,12 @@ namespace WinFormssever
                     }
                     try
                     {
-                        // Srtwriter1 bills the file, and Srtwriter3 writes the same cues without
-                        // billing. Srtwriter1 writes its whole file before its first await (the
-                        // Cost call), so Srtwriter3 starts only after that file's cues are
-                        // written.
-                        Srtwriter1(srtFullpath, ResultDetail, clientName, inputFileFullPath);
-                        Srtwriter3(srtwithpuncFullpath1, ResultDetail, inputFileFullPath);
+                        // SplitSrtwriterWithCost bills the file, and SplitSrtwriter writes the
+                        // same cues without billing. SplitSrtwriterWithCost writes its whole file
+                        // before its first await (the Cost call), so SplitSrtwriter starts only
+                        // after that file's cues are written.
+                        SplitSrtwriterWithCost(srtFullpath, ResultDetail, clientName, inputFileFullPath);
+                        SplitSrtwriter(srtwithpuncFullpath1, ResultDetail, inputFileFullPath);
                     }
                     catch (Exception ex)
                     {
@@ -1588,8 +1588,8 @@ namespace WinFormssever
                         // For multilang_zh the punctuated copy goes to the mirror folder, with
                         // transfiles replaced by srtwithpunc. The billed file goes to
                         // srt\<client>.
-                        Srtwriter3(srtwithpuncFullpath2, ResultDetail, inputFileFullPath);
-                        Srtwriter1(srtFullpath, ResultDetail, clientName, inputFileFullPath);
+                        SplitSrtwriter(srtwithpuncFullpath2, ResultDetail, inputFileFullPath);
+                        SplitSrtwriterWithCost(srtFullpath, ResultDetail, clientName, inputFileFullPath);
                     }
                     catch (Exception ex)
                     {
@@ -1603,7 +1603,7 @@ namespace WinFormssever
         /// Writes a subtitle file for multilang results with cues sized by word count, then records
         /// the charge and the balance update for the file.
         /// </summary>
-        private async void Srtwriter1(string srtpath, string ResultDetail, string clientName, string inputFileFullPath)
+        private async void SplitSrtwriterWithCost(string srtpath, string ResultDetail, string clientName, string inputFileFullPath)
         {
 
             var inputFileName = Path.GetFileNameWithoutExtension(inputFileFullPath);
@@ -2168,7 +2168,7 @@ namespace WinFormssever
                 APIerrormessage(msg, inputFileFullPath);
             }
         }
-        private void Srtwriter2(string srtpath, string ResultDetail, string inputFileFullPath)
+        private void UnsplitSrtwriter(string srtpath, string ResultDetail, string inputFileFullPath)
         {
             textBox1.Text += srtpath;
             textBox1.AppendText(Environment.NewLine);
@@ -2249,10 +2249,10 @@ namespace WinFormssever
         }
 
         /// <summary>
-        /// Same cue layout as Srtwriter1, rule for rule, but without billing. A change to the
-        /// splitting rules has to be made in both.
+        /// Same cue layout as SplitSrtwriterWithCost, rule for rule, but without billing. A change
+        /// to the splitting rules has to be made in both.
         /// </summary>
-        private void Srtwriter3(string srtpath, string ResultDetail, string inputFileFullPath)
+        private void SplitSrtwriter(string srtpath, string ResultDetail, string inputFileFullPath)
         {
             var inputFileName = Path.GetFileNameWithoutExtension(inputFileFullPath);
             try
