@@ -505,7 +505,7 @@ namespace WinFormssever
         {
             string clientName = inputFileFullPath.Split('\\')[4];
             UInt64 TaskId = 0;
-            if (((folderName == "multilang_zh" || folderName == "multilang_subtitle")))
+            if (folderName == "multilang_zh" || folderName == "multilang_subtitle")
             {
                 try
                 {
